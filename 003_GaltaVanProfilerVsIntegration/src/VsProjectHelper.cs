@@ -32,6 +32,14 @@ namespace GaltaVan.Profiler.VsIntegration
 		}
 
 		/// <summary>
+		/// Only CPS projects, which expose an unconfigured project, have launch settings.
+		/// </summary>
+		public Task<bool> CanGetProjectLaunchSettingsAsync(Project dteProject)
+		{
+			return Task.FromResult(this.CanGetProjectLaunchSettings && GetUnconfiguredProject(dteProject) != null);
+		}
+
+		/// <summary>
 		/// Gets a value indicating whether the current project supports the given capabilities
 		/// according to Microsoft.VisualStudio.Shell.PackageUtilities.IsCapabilityMatch.
 		/// </summary>
@@ -53,7 +61,7 @@ namespace GaltaVan.Profiler.VsIntegration
 		}
 
 		// Based on new project system launching mechanism (http://source.dot.net/#Microsoft.VisualStudio.ProjectSystem.CSharp/Debug/CSharpDebugger.cs,)
-		public async Task<IReadOnlyList<ProjectLaunchSettings>> GetProjectLaunchSettingsAsync(Project dteProject,
+		public async Task<IReadOnlyList<ProjectLaunchSettings>?> TryGetProjectLaunchSettingsAsync(Project dteProject,
 			IDictionary<string,string> profilerEnvironment,
 			bool isDebugging)
 		{
@@ -62,11 +70,11 @@ namespace GaltaVan.Profiler.VsIntegration
 				List<ProjectLaunchSettings> projectLaunchSettings = new List<ProjectLaunchSettings>();
 
 				// Only projects that expose a browse object context have an unconfigured project;
-				// others fail here with a launch exception.
+				// others have no launch settings, and null tells the caller to fall back.
 				Microsoft.VisualStudio.ProjectSystem.UnconfiguredProject unconfiguredProject = GetUnconfiguredProject(dteProject);
 				if(unconfiguredProject == null)
 				{
-					throw new ProjectLaunchException("Failed to retrieve CPS project for '" + dteProject.Name + "'.");
+					return null;
 				}
 
 				Microsoft.VisualStudio.ProjectSystem.ConfiguredProject project = await unconfiguredProject.GetSuggestedConfiguredProjectAsync();
@@ -182,7 +190,8 @@ namespace GaltaVan.Profiler.VsIntegration
 
 		/// <summary>
 		/// Copies every IDebugLaunchSettings member into the runner's own settings type, field by
-		/// field.
+		/// field. The CPS launch operation and options hold the debugger's DLO_ and launch flag
+		/// values, as the runner's settings do, so they convert by casts.
 		/// </summary>
 		internal static ProjectLaunchSettings ToProjectLaunchSettings(IDebugLaunchSettings settings)
 		{
@@ -195,8 +204,8 @@ namespace GaltaVan.Profiler.VsIntegration
 			projectLaunchSettings.Environment = settings.Environment;
 			projectLaunchSettings.Executable = settings.Executable;
 			projectLaunchSettings.LaunchDebugEngineGuid = settings.LaunchDebugEngineGuid;
-			projectLaunchSettings.LaunchOperation = settings.LaunchOperation;
-			projectLaunchSettings.LaunchOptions = settings.LaunchOptions;
+			projectLaunchSettings.LaunchOperation = (ProjectLaunchOperation)settings.LaunchOperation;
+			projectLaunchSettings.LaunchOptions = (uint)settings.LaunchOptions;
 			projectLaunchSettings.Options = settings.Options;
 			projectLaunchSettings.PortName = settings.PortName;
 			projectLaunchSettings.PortSupplierGuid = settings.PortSupplierGuid;

@@ -165,7 +165,7 @@ namespace GaltaVan.Profiler.VsIntegration
 
 				// Reached when no command service is connected or the remote side did not run the
 				// command.
-				return VSConstants.OLECMDERR_E_UNKNOWNGROUP;
+				return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_UNKNOWNGROUP;
 			}
 			catch (Exception x)
 			{
@@ -328,7 +328,7 @@ namespace GaltaVan.Profiler.VsIntegration
 					return VSConstants.S_OK;
 				}
 
-				return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+				return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 			}
 			catch (Exception x)
 			{

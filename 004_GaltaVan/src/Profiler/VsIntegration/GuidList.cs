@@ -18,5 +18,12 @@ namespace GaltaVan.Profiler.VsIntegration
         /// </summary>
         public const string SessionEditorGuidString = "94B86F31-C231-4BC4-9C65-85A831BDFEB2";
         public static readonly Guid SessionEditorGuid = new Guid(SessionEditorGuidString);
+
+        /// <summary>
+        /// The session editor's field-set combo: ID1 fills its list, ID2 selects a field set.
+        /// Constants, as they are used as case labels.
+        /// </summary>
+        public const uint Type1MenuCommandID1 = 0x2300;
+        public const uint Type1MenuCommandID2 = 0x2301;
     }
 }

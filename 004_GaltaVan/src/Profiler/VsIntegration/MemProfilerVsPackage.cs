@@ -34,6 +34,7 @@ namespace GaltaVan.Profiler.VsIntegration
     using Microsoft.VisualStudio.Shell;
     using Microsoft.VisualStudio.Shell.Interop;
     using Microsoft.VisualStudio.AsyncPackageHelpers;
+    using IAsyncServiceProvider = Microsoft.VisualStudio.Shell.Interop.COMAsyncServiceProvider.IAsyncServiceProvider;
     using GaltaVan.Licensing;
     using GaltaVan.NetMemProfiler.Licensing;
 
@@ -1427,7 +1428,7 @@ namespace GaltaVan.Profiler.VsIntegration
                 string appxFolder = Path.Combine(Path.Combine(fullPath, outputPath), "AppX");
                 // allowUninstalled returns the AppX folder even when no installed app is found for
                 // it; the call in ExtractLegacyProcessStartInfo passes true.
-                if (WinStoreHelper.Default.GetAppFromFolder(appxFolder) != null || allowUninstalled)
+                if (WinStoreHelper.Default.GetPackageFromFolder(appxFolder) != null || allowUninstalled)
                 {
                     return new ProfileProcessStartInfo(ProfilingType.WinStoreApp, appxFolder);
                 }
@@ -2415,7 +2416,7 @@ namespace GaltaVan.Profiler.VsIntegration
                         return VSConstants.S_OK;
                 }
 
-                return VSConstants.OLECMDERR_E_UNKNOWNGROUP;
+                return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_UNKNOWNGROUP;
             }
             catch (Exception ex)
             {
@@ -2578,11 +2579,11 @@ namespace GaltaVan.Profiler.VsIntegration
                                 (int)cmdId,
                                 out cmdData)).GetValueOrDefault();
 
-                        // A Default result leaves isEnabled null, which reports the command as not
+                        // A NotHandled result leaves isEnabled null, which reports the command as not
                         // supported.
-                        if (updateResult != UpdateCommandResult.Default)
+                        if (updateResult != UpdateCommandResult.NotHandled)
                         {
-                            isEnabled = updateResult == UpdateCommandResult.Enable;
+                            isEnabled = updateResult == UpdateCommandResult.CanExecute;
                         }
                     }
                     catch (Exception ex)
@@ -2605,7 +2606,7 @@ namespace GaltaVan.Profiler.VsIntegration
                 }
                 else
                 {
-                    return VSConstants.OLECMDERR_E_NOTSUPPORTED;
+                    return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
                 }
             }
             catch (Exception ex)
@@ -2971,12 +2972,12 @@ namespace GaltaVan.Profiler.VsIntegration
                 info.dwDebugEngineCount = (uint)aDbgEngines.Length;
                 info.dwProcessId = procId;
                 info.dwReserved = 0;
-                info.fSendToOutputWindow = 1;
+                info.fSendToOutputWindow = true;
                 info.guidLaunchDebugEngine = dbgEngineGuid;
                 info.guidPortSupplier = Guid.Empty;
                 info.guidProcessLanguage = DebugEngineIds.CSharp;
-                info.hStdError = 0;
-                info.hStdInput = 0;
+                info.hStdError = IntPtr.Zero;
+                info.hStdInput = IntPtr.Zero;
                 info.LaunchFlags = 0;
                 info.pDebugEngines = (IntPtr)dbgEnginesPtr;
                 info.pUnknown = null;
@@ -3090,12 +3091,12 @@ namespace GaltaVan.Profiler.VsIntegration
                 info.dwDebugEngineCount = (uint)aDbgEngines.Length;
                 info.dwProcessId = 0;
                 info.dwReserved = 0;
-                info.fSendToOutputWindow = 1;
+                info.fSendToOutputWindow = true;
                 info.guidLaunchDebugEngine = dbgEngineGuid;
                 info.guidPortSupplier = Guid.Empty;
                 info.guidProcessLanguage = DebugEngineIds.CSharp;
-                info.hStdError = 0;
-                info.hStdInput = 0;
+                info.hStdError = IntPtr.Zero;
+                info.hStdInput = IntPtr.Zero;
                 info.LaunchFlags = 0;
                 info.pDebugEngines = (IntPtr)dbgEnginesPtr;
                 info.pUnknown = null;
@@ -3207,7 +3208,7 @@ namespace GaltaVan.Profiler.VsIntegration
                     info.bstrRemoteMachine = null;
                     info.dwDebugEngineCount = (uint)aDbgEngines.Length;
                     info.dwProcessId = 0;
-                    info.fSendToOutputWindow = 0;
+                    info.fSendToOutputWindow = false;
                     info.guidLaunchDebugEngine = dbgEngineGuid;
                     info.guidPortSupplier = Guid.Empty;
                     info.guidProcessLanguage = DebugEngineIds.CSharp;
@@ -3360,9 +3361,9 @@ namespace GaltaVan.Profiler.VsIntegration
 
                 string unpackedAssemblyLocalFolder = Path.GetDirectoryName(uri.LocalPath);
                 string hostCreatorProg;
-                // Programs built for framework V20 use the V2 host creator; all others use the
+                // Programs built for framework 2.0 use the V2 host creator; all others use the
                 // default one.
-                if (asmDetails.FrameworkVersion == FrameworkVersion.V20)
+                if (asmDetails.FrameworkVersion == FrameworkVersion.Net2_0)
                 {
                     hostCreatorProg = "NmpHostCreatorV2.exe";
                 }

@@ -27,7 +27,7 @@ namespace GaltaVan.Profiler.VsIntegration
 
         #region IProfilerService
         /// <inheritdoc />
-        public bool CanCreateSession => vsPackage.Edition >= MemProfilerEdition.Developer;
+        public bool CanCreateSession => vsPackage.Edition >= ProfilerEdition.Professional;
 
         /// <inheritdoc />
         public bool IsProfilerAvailable => true;
@@ -58,7 +58,7 @@ namespace GaltaVan.Profiler.VsIntegration
 					{
 						// The editor is created first so its window ID can be given to the
 						// out-of-process session as its parent.
-						VsSessionEditor sessionEditor = vsPackage.CreateSessionEditor(OutOfProcWindowId.Empty, documentCreateAction == SessionCreateAction.Debug);
+						EditorPane2 sessionEditor = vsPackage.CreateSessionEditor(OutOfProcWindowId.Empty, documentCreateAction == SessionCreateAction.Debug);
 						OutOfProcWindowId parentWindowId = await sessionEditor.GetWindowIdAsync().ConfigureAwait(false);
 
 						OutOfProcSessionInformation sessionInfo = await connectedServices.SessionService.StartTestRunnerSessionAsync(parentWindowId, title ).ConfigureAwait(false);

@@ -13,7 +13,7 @@ namespace GaltaVan.Profiler.VsIntegration
     internal class VsProjectStarter
     {
         private static readonly ILogger DbgLogger = LoggerManager.GetLogger(
-            "-" + typeof(VsProfileProcessStarterImpl).FullName);
+            "-" + typeof(VsProjectStarter).FullName);
 
         private readonly OutOfProcConnector connector;
         private IVsSolutionBuildManager2 buildManager;
@@ -407,7 +407,7 @@ namespace GaltaVan.Profiler.VsIntegration
         /// The returned memory comes from AllocCoTaskMem and must be released with FreeCoTaskMem by
         /// whoever receives it.
         /// </summary>
-        static IntPtr GetDebugEngineBytes(IList<Guid> guids)
+        internal static IntPtr GetDebugEngineBytes(IList<Guid> guids)
         {
             byte[] guidBytes = GetGuidBytes(guids);
             IntPtr result = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(guidBytes.Length);
@@ -418,7 +418,7 @@ namespace GaltaVan.Profiler.VsIntegration
         /// <summary>
         /// The launch engine always comes first, followed by any additional engines.
         /// </summary>
-        static IList<Guid> GetDebugEngines(ProjectLaunchSettings info)
+        internal static IList<Guid> GetDebugEngines(ProjectLaunchSettings info)
         {
             var list = new List<Guid>(1 + (info.AdditionalDebugEngines?.Count ?? 0)) { info.LaunchDebugEngineGuid };
             if (info.AdditionalDebugEngines != null)

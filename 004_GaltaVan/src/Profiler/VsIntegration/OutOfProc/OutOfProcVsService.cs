@@ -50,7 +50,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             InitCanDecompile();
 		}
 
-		public StartedProcessInfo AttachDebugger(Serialization.ProcessInfo procInfo, Serialization.ProcessType processType)
+		public StartedProcessInfo AttachDebugger(Serialization.ProcessInfo procInfo, ProcessType processType)
 		{
 			// HandleHostException turns cancellation and ProfilerException into faults. Any other
 			// exception is rethrown unchanged by the bare throw.
@@ -120,7 +120,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 		{
 			try
 			{
-				return reentrantSyncContext.Invoke(() => package.InitTestRunnerClient(throwOnError));
+				return reentrantSyncContext.Invoke<bool>(() => package.InitTestRunnerClient(throwOnError));
 			}
 			catch (Exception ex)
 			{
@@ -153,7 +153,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         }
 
         public Task<StartedProcessInfo> LaunchDebuggerAsync(ProcessStartInfo startInfo,
-			Serialization.ProcessType processType, string options, bool anyCpuAs32Bit)
+			ProcessType processType, string options, bool anyCpuAs32Bit)
 		{
 			return InvokeAsync(nameof(LaunchDebuggerAsync), () => package.LaunchDebugger(startInfo, processType, options, anyCpuAs32Bit));
 		}

@@ -47,6 +47,13 @@ namespace Microsoft.VisualStudio.ProjectSystem.VS.Interop {
         [MethodImpl(MethodImplOptions.PreserveSig)]
         int Initialize();
     }
+
+    /// <summary>
+    /// The service type under which IVsAppId is offered; it shares IVsAppId's Guid.
+    /// </summary>
+    [Guid("1EAA526A-0898-11d3-B868-00C04F79F802")]
+    public interface SVsAppId {
+    }
     
     /// <summary>
     /// Flags values: results can be combined, e.g. Allowed | ExternalPackage is 34. Value 8 is

@@ -1,0 +1,152 @@
+using System;
+
+namespace GaltaVan.Threading
+{
+    /// <summary>
+    /// An operation that reports its progress and tells when it has finished.
+    /// </summary>
+    public class AsyncOp
+    {
+        private readonly object syncRoot = new object();
+        private AsyncResult result;
+        private Action<AsyncResult> resultCallbacks;
+
+        public event OpProgressChangedEventHandler ProgressChanged;
+
+        /// <summary>
+        /// Calls back once the operation has finished; at once if it already has.
+        /// </summary>
+        public void GetResult( Action<AsyncResult> callback )
+        {
+            AsyncResult finishedResult;
+            lock( this.syncRoot )
+            {
+                finishedResult = this.result;
+                if( finishedResult == null )
+                {
+                    this.resultCallbacks += callback;
+                    return;
+                }
+            }
+
+            callback( finishedResult );
+        }
+
+        internal void ReportProgress( OpProgress progress )
+        {
+            this.ProgressChanged?.Invoke( this, new OpProgressChangedEventArgs( progress ) );
+        }
+
+        /// <summary>
+        /// Finishes the operation, with the error it failed with or null, and calls back the
+        /// waiting callers. Only the first call finishes it.
+        /// </summary>
+        internal void Finish( Exception error )
+        {
+            Action<AsyncResult> callbacks;
+            AsyncResult finishedResult = new AsyncResult( error );
+            lock( this.syncRoot )
+            {
+                if( this.result != null )
+                    return;
+                this.result = finishedResult;
+                callbacks = this.resultCallbacks;
+                this.resultCallbacks = null;
+            }
+
+            callbacks?.Invoke( finishedResult );
+        }
+    }
+
+    /// <summary>
+    /// An operation that produces a result.
+    /// </summary>
+    public class AsyncOp<TResult> : AsyncOp
+    {
+        public TResult Result { get; private set; }
+
+        internal void Finish( TResult result )
+        {
+            this.Result = result;
+            this.Finish( (Exception)null );
+        }
+    }
+
+    /// <summary>
+    /// How an operation ended; Error is null when it succeeded.
+    /// </summary>
+    public class AsyncResult
+    {
+        internal AsyncResult( Exception error )
+        {
+            this.Error = error;
+        }
+
+        public Exception Error { get; }
+    }
+
+    /// <summary>
+    /// Handed to the code that runs an operation, so it can report the operation's progress.
+    /// </summary>
+    public class OpInfoToken
+    {
+        private readonly AsyncOp operation;
+
+        internal OpInfoToken( AsyncOp operation )
+        {
+            this.operation = operation;
+        }
+
+        public void ReportProgress( OpProgress progress )
+        {
+            this.operation.ReportProgress( progress );
+        }
+    }
+
+    /// <summary>
+    /// The progress of an operation, with the progress of its current step as ChildProgress.
+    /// </summary>
+    public class OpProgress
+    {
+        public OpProgress( string message, OpProgress childProgress = null )
+        {
+            this.Message = message;
+            this.ChildProgress = childProgress;
+        }
+
+        public string Message { get; }
+
+        public OpProgress ChildProgress { get; }
+    }
+
+    public class OpProgressChangedEventArgs : EventArgs
+    {
+        public OpProgressChangedEventArgs( OpProgress progress )
+        {
+            this.Progress = progress;
+        }
+
+        public OpProgress Progress { get; }
+    }
+
+    public class OperationCompletedEventArgs : EventArgs
+    {
+        public OperationCompletedEventArgs( Exception error )
+        {
+            this.Error = error;
+        }
+
+        public Exception Error { get; }
+    }
+
+    public class OperationCompletedEventArgs<T> : OperationCompletedEventArgs
+    {
+        public OperationCompletedEventArgs( T result, Exception error )
+            : base( error )
+        {
+            this.Result = result;
+        }
+
+        public T Result { get; }
+    }
+}

@@ -45,15 +45,15 @@ namespace GaltaVan.Tests
         }
 
         [Fact]
-        public void InvokeAndInvokeAsyncReturnValueOrException()
+        public async Task InvokeAndInvokeAsyncReturnValueOrException()
         {
             ISyncContextEx context = new InlineSyncContext();
 
             Assert.Equal(3, context.Invoke(() => 3));
             Assert.Throws<InvalidOperationException>(() => context.Invoke<int>(() => throw new InvalidOperationException()));
 
-            Assert.Equal(4, context.InvokeAsync(() => 4).Result);
-            Assert.Equal(5, context.InvokeAsync(() => Task.FromResult(5)).Result);
+            Assert.Equal(4, await context.InvokeAsync(() => 4));
+            Assert.Equal(5, await context.InvokeAsync(() => Task.FromResult(5)));
 
             Task failedAction = context.InvokeAsync(new Action(() => throw new InvalidOperationException()));
             Assert.IsType<InvalidOperationException>(failedAction.Exception.InnerException);
@@ -62,7 +62,7 @@ namespace GaltaVan.Tests
         }
 
         [Fact]
-        public void ForgetReportsFaultToHandler()
+        public async Task ForgetReportsFaultToHandler()
         {
             var reported = new TaskCompletionSource<Exception>();
             var failing = new TaskCompletionSource<bool>();
@@ -72,8 +72,8 @@ namespace GaltaVan.Tests
 
             failing.SetException(new TimeoutException());
 
-            Assert.True(reported.Task.Wait(5000));
-            Assert.IsType<TimeoutException>(reported.Task.Result);
+            Assert.Same(reported.Task, await Task.WhenAny(reported.Task, Task.Delay(5000)));
+            Assert.IsType<TimeoutException>(await reported.Task);
             Assert.False(calledOnSuccess);
         }
 

@@ -499,7 +499,7 @@ namespace GaltaVan.Profiler.VsIntegration
 
 		private static readonly TimeSpan MinStatusUpdateDuration = TimeSpan.FromSeconds(1.0);
 
-		private static readonly uint[] KeyMsgsToPreProcess = new uint[] {
+		internal static readonly uint[] KeyMsgsToPreProcess = new uint[] {
 			Messages.WM_KEYDOWN,
 			Messages.WM_KEYUP,
 			Messages.WM_CHAR,

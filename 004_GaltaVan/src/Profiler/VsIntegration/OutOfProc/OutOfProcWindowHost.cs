@@ -18,19 +18,6 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
     {
         private static readonly ILogger DbgLogger = LoggerManager.GetLogger(typeof(OutOfProcWindowHost));
 
-        /// <summary>
-        /// The keyboard messages that are handed to the profiler's window.
-        /// </summary>
-        private static readonly uint[] KeyboardMessages = new uint[] {
-            Messages.WM_KEYDOWN,
-            Messages.WM_KEYUP,
-            Messages.WM_CHAR,
-            Messages.WM_SYSKEYDOWN,
-            Messages.WM_SYSKEYUP,
-            Messages.WM_SYSCHAR,
-            Messages.WM_SYSDEADCHAR,
-        };
-
         private readonly IVsThemeProvider themeProvider;
         private readonly ReentrantSyncContext syncContext;
 
@@ -93,7 +80,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             if (!this.IsConnected || this.remoteWindow == IntPtr.Zero || this.container == null)
                 return false;
 
-            if (!KeyboardMessages.Contains((uint)m.Msg))
+            if (!EditorPane2.KeyMsgsToPreProcess.Contains((uint)m.Msg))
                 return false;
 
             IntPtr containerHandle = this.container.Handle;

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using GaltaVan.Profiler.VsIntegration;
 
 namespace GaltaVan.Threading
 {
@@ -15,8 +16,18 @@ namespace GaltaVan.Threading
             return result;
         }
 
+        /// <summary>
+        /// The InvokeAsync overloads go through the reentrant queue when the context is a
+        /// ReentrantSyncContext, so they also run while its thread waits in a reentrant call.
+        /// </summary>
         public static Task InvokeAsync( this ISyncContextEx syncContext, Action action )
         {
+            if( syncContext is ReentrantSyncContext reentrant )
+                return reentrant.InvokeAsync( () =>
+                {
+                    action();
+                    return Task.CompletedTask;
+                } );
             return Run( syncContext, () =>
             {
                 action();
@@ -26,6 +37,8 @@ namespace GaltaVan.Threading
 
         public static Task<T> InvokeAsync<T>( this ISyncContextEx syncContext, Func<T> func )
         {
+            if( syncContext is ReentrantSyncContext reentrant )
+                return reentrant.InvokeAsync( () => Task.FromResult( func() ) );
             return Run( syncContext, func );
         }
 
@@ -34,11 +47,15 @@ namespace GaltaVan.Threading
         /// </summary>
         public static Task InvokeAsync( this ISyncContextEx syncContext, Func<Task> func )
         {
+            if( syncContext is ReentrantSyncContext reentrant )
+                return reentrant.InvokeAsync( func );
             return Run( syncContext, func ).Unwrap();
         }
 
         public static Task<T> InvokeAsync<T>( this ISyncContextEx syncContext, Func<Task<T>> func )
         {
+            if( syncContext is ReentrantSyncContext reentrant )
+                return reentrant.InvokeAsync( func );
             return Run( syncContext, func ).Unwrap();
         }
 

@@ -348,6 +348,37 @@ namespace GaltaVan.Profiler.VsIntegration
 			}
 		}
 
+		/// <summary>
+		/// Runs the task function on the dispatcher thread in a reentrant manner; the returned task
+		/// ends when the function's task has ended, with its exception or cancellation.
+		/// </summary>
+		internal Task InvokeAsync(Func<Task> func)
+		{
+			ReentrantAction queueEntry = new ReentrantAction(func);
+			if (this.dispatcher.Thread == Thread.CurrentThread)
+			{
+				PerformAction(queueEntry);
+			}
+			else
+			{
+				lock (syncRoot)
+				{
+					pendingReentranceActions.Enqueue(queueEntry);
+					if (pendingReentranceActions.Count == 1)
+						pendingReentrantActionsEvent.Set();
+				}
+				baseSyncContext.Post(invokeCallback, null);
+			}
+			return queueEntry.completionSource.Task;
+		}
+
+		internal async Task<T> InvokeAsync<T>(Func<Task<T>> func)
+		{
+			Task<T> task = null;
+			await InvokeAsync(() => task = func()).ConfigureAwait(false);
+			return task.Result;
+		}
+
 		public override void Post(SendOrPostCallback d, object state)
 		{
 			BeginInvokeAlways(() => d(state));
@@ -495,12 +526,25 @@ namespace GaltaVan.Profiler.VsIntegration
 			else
 			{
 				// Task-based entries complete through completionSource; a faulted task passes its
-				// AggregateException on as the failure.
-				reentrantAction.taskAction().ContinueWith(t =>
+				// own exceptions on, and a cancelled one its cancellation.
+				Task task;
+				try
+				{
+					task = reentrantAction.taskAction();
+				}
+				catch (Exception ex)
+				{
+					task = Task.FromException(ex);
+				}
+				task.ContinueWith(t =>
 				    {
 						if (t.IsFaulted)
                         {
-							reentrantAction.completionSource.SetException(t.Exception);
+							reentrantAction.completionSource.SetException(t.Exception.InnerExceptions);
+                        }
+						else if (t.IsCanceled)
+                        {
+							reentrantAction.completionSource.SetCanceled();
                         }
 						else
                         {

@@ -120,6 +120,13 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         [OperationContract]
         void UpdateUI();
 
+        /// <summary>
+        /// Updates a part of the UI (for example "StatusBar") of the IDE window that shows the
+        /// profiler's window <paramref name="windowId"/>.
+        /// </summary>
+        [OperationContract(Name = "UpdateWindowUI")]
+        void UpdateUI(OutOfProcWindowId windowId, string uiIdentifier);
+
         #endregion
 
         #region Source and decompilation

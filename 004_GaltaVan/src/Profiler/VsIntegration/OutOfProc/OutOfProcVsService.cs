@@ -243,6 +243,13 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 			vsShell?.UpdateCommandUI(0);
 		}
 
+		public void UpdateUI(OutOfProcWindowId windowId, string uiIdentifier)
+		{
+			// Fire-and-forget on the main thread; an unknown window id does nothing.
+			reentrantSyncContext.InvokeAsync(() =>
+				(package.WindowManager.GetHostWindow(windowId)?.Pane as IOutOfProcHostDocWindow)?.UpdateUI(uiIdentifier)).Forget();
+		}
+
 		/// <summary>
 		/// The frame is taken from the current DTE stack frame when that frame belongs to the CLR.
 		/// Otherwise the first thread whose top frame is managed is used. The method returns null

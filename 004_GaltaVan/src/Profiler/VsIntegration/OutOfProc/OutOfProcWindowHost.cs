@@ -47,6 +47,14 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         internal OutOfProcWindowId WindowId { get; private set; }
 
         /// <summary>
+        /// The pane given to Init, or null.
+        /// </summary>
+        internal OutOfProcWindowPane Pane
+        {
+            get { return this.pane; }
+        }
+
+        /// <summary>
         /// Attaches the profiler's window <paramref name="hwnd"/>. The pane, if given, is
         /// activated when the window is clicked.
         /// </summary>

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.ServiceModel;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 
 using GaltaVan.Diagnostics;
 using GaltaVan.Profiler;
@@ -75,6 +78,53 @@ namespace GaltaVan.Tests
             Assert.Same(reported.Task, await Task.WhenAny(reported.Task, Task.Delay(5000)));
             Assert.IsType<TimeoutException>(await reported.Task);
             Assert.False(calledOnSuccess);
+        }
+
+        [Fact]
+        public void StartedOperationsCallBackOnTheAskingThreadsDispatcher()
+        {
+            var release = new ManualResetEventSlim();
+            AsyncOp<int> counted = AsyncOp.Start(op =>
+            {
+                release.Wait();
+                op.ReportProgress(new OpProgress("Counting", new OpProgress("step 1")));
+                return 42;
+            });
+            AsyncOp failed = AsyncOp.Start(op =>
+            {
+                release.Wait();
+                throw new TimeoutException();
+            });
+
+            var frame = new DispatcherFrame();
+            var calls = new List<string>();
+            var threads = new HashSet<int>();
+            var errors = new List<Exception>();
+            counted.ProgressChanged += (s, e) =>
+            {
+                threads.Add(Thread.CurrentThread.ManagedThreadId);
+                calls.Add(e.Progress.Message + "/" + e.Progress.ChildProgress.Message);
+            };
+            Action<AsyncResult> finished = res =>
+            {
+                threads.Add(Thread.CurrentThread.ManagedThreadId);
+                calls.Add("finished");
+                errors.Add(res.Error);
+                frame.Continue = calls.Count < 3;
+            };
+            counted.GetResult(finished);
+            failed.GetResult(finished);
+            Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+            Task.Delay(10000).ContinueWith(t => dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false)));
+            release.Set();
+            Dispatcher.PushFrame(frame);
+
+            Assert.Equal(new[] { Thread.CurrentThread.ManagedThreadId }, threads);
+            Assert.Equal(3, calls.Count);
+            Assert.True(calls.IndexOf("Counting/step 1") < calls.LastIndexOf("finished"));
+            Assert.Equal(42, counted.Result);
+            Assert.Contains(errors, e => e is TimeoutException);
+            Assert.Contains(errors, e => e == null);
         }
 
         [Fact]

@@ -1,20 +1,71 @@
 using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows.Threading;
 
 namespace GaltaVan.Threading
 {
     /// <summary>
-    /// An operation that reports its progress and tells when it has finished.
+    /// An operation that reports its progress and tells when it has finished. Progress handlers
+    /// and result callbacks run on the dispatcher of the thread that added them.
     /// </summary>
     public class AsyncOp
     {
         private readonly object syncRoot = new object();
+        private readonly List<KeyValuePair<OpProgressChangedEventHandler, Dispatcher>> progressHandlers = new List<KeyValuePair<OpProgressChangedEventHandler, Dispatcher>>();
         private AsyncResult result;
         private Action<AsyncResult> resultCallbacks;
 
-        public event OpProgressChangedEventHandler ProgressChanged;
+        public event OpProgressChangedEventHandler ProgressChanged
+        {
+            add
+            {
+                lock( this.syncRoot )
+                    this.progressHandlers.Add( new KeyValuePair<OpProgressChangedEventHandler, Dispatcher>( value, Dispatcher.CurrentDispatcher ) );
+            }
+            remove
+            {
+                lock( this.syncRoot )
+                {
+                    int index = this.progressHandlers.FindLastIndex( handler => handler.Key == value );
+                    if( index >= 0 )
+                        this.progressHandlers.RemoveAt( index );
+                }
+            }
+        }
 
         /// <summary>
-        /// Calls back once the operation has finished; at once if it already has.
+        /// Starts an operation that runs the invoker on a pool thread and finishes when it
+        /// returns, or with its exception as the error.
+        /// </summary>
+        public static AsyncOp Start( OpInfoMethodInvoker invoker )
+        {
+            return Start( opInfo =>
+            {
+                invoker( opInfo );
+                return true;
+            } );
+        }
+
+        /// <summary>
+        /// Starts an operation whose Result is the invoker's return value.
+        /// </summary>
+        public static AsyncOp<TResult> Start<TResult>( OpInfoMethodInvoker<TResult> invoker )
+        {
+            AsyncOp<TResult> operation = new AsyncOp<TResult>();
+            Task.Run( () => invoker( new OpInfoToken( operation ) ) ).ContinueWith( task =>
+            {
+                if( task.IsFaulted )
+                    operation.Finish( task.Exception.InnerException );
+                else
+                    operation.Finish( task.Result );
+            }, TaskContinuationOptions.ExecuteSynchronously );
+            return operation;
+        }
+
+        /// <summary>
+        /// Calls back once the operation has finished: through the calling thread's dispatcher,
+        /// or at once if it already has finished.
         /// </summary>
         public void GetResult( Action<AsyncResult> callback )
         {
@@ -24,7 +75,8 @@ namespace GaltaVan.Threading
                 finishedResult = this.result;
                 if( finishedResult == null )
                 {
-                    this.resultCallbacks += callback;
+                    Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+                    this.resultCallbacks += res => dispatcher.BeginInvoke( DispatcherPriority.Normal, callback, res );
                     return;
                 }
             }
@@ -34,7 +86,12 @@ namespace GaltaVan.Threading
 
         internal void ReportProgress( OpProgress progress )
         {
-            this.ProgressChanged?.Invoke( this, new OpProgressChangedEventArgs( progress ) );
+            OpProgressChangedEventArgs e = new OpProgressChangedEventArgs( progress );
+            KeyValuePair<OpProgressChangedEventHandler, Dispatcher>[] handlers;
+            lock( this.syncRoot )
+                handlers = this.progressHandlers.ToArray();
+            foreach( var handler in handlers )
+                handler.Value.BeginInvoke( DispatcherPriority.Normal, handler.Key, this, e );
         }
 
         /// <summary>

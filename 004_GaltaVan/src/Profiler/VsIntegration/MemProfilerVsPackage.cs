@@ -38,7 +38,11 @@ namespace GaltaVan.Profiler.VsIntegration
     using GaltaVan.Licensing;
     using GaltaVan.NetMemProfiler.Licensing;
 
-    [PackageRegistration(UseManagedResourcesOnly = true)]
+    // Background loading is what makes the IDE call IAsyncLoadablePackageInitialize.Initialize;
+    // the analyzer only knows of AsyncPackage.
+#pragma warning disable VSSDK002
+    [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
+#pragma warning restore VSSDK002
     // This attribute is used to register the informations needed to show the this package
     // in the Help/About dialog of Visual Studio.
     [InstalledProductRegistration(
@@ -48,6 +52,9 @@ namespace GaltaVan.Profiler.VsIntegration
 
     // This attribute is needed to let the shell know that this package exposes some menus.
     [ProvideMenuResource("Menus.ctmenu", 1)]
+
+    // Lets the IDE load the package when the profiler service is asked for.
+    [ProvideService(typeof(SProfilerService2))]
 
     // Register Profiling Session Editor
     [ProvideEditorExtensionAttribute("B3EEC10E-D4FF-4DA0-8734-EE3E4859022C", ".prfsession", 100, ProjectGuid = "{A2FE74E1-B743-11d0-AE1A-00A0C90FFFC3}", DefaultName=".NET Memory Profiler Session")]

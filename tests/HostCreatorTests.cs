@@ -12,10 +12,11 @@ namespace GaltaVan.Tests
     {
         private static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
 
-        private static int Run(string exe, string arguments, out string output)
+        private static int Run(string exe, string arguments, out string output, string directory = null)
         {
             var startInfo = new ProcessStartInfo(exe, arguments)
             {
+                WorkingDirectory = directory ?? "",
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 CreateNoWindow = true,
@@ -38,7 +39,8 @@ namespace GaltaVan.Tests
                 string program = Path.Combine(dir, "ConsoleApp.exe");
                 File.Copy(Path.Combine(BaseDir, "ConsoleApp.exe"), program);
 
-                Assert.Equal(0, Run(Path.Combine(BaseDir, "NmpHostCreator.exe"), "\"" + program + "\" console", out _));
+                // The program is named relative to the current directory.
+                Assert.Equal(0, Run(Path.Combine(BaseDir, "NmpHostCreator.exe"), "ConsoleApp.exe console", out _, dir));
 
                 string host = Path.Combine(dir, "ConsoleApp.nmphost.exe");
                 Assert.True(File.Exists(host));

@@ -16,7 +16,8 @@ internal class NmpHostCreator {
         try
         {
             string runtimeDirectory = RuntimeEnvironment.GetRuntimeDirectory();
-            string fileName = args[0];
+            // A relative name is taken from the current directory, not the compiler's.
+            string fileName = Path.GetFullPath(args[0]);
 
             // Any second argument other than "console", or none at all, gives a windowed target.
             bool console = (args.Length > 1) &&

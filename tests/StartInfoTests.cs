@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Runtime.Serialization;
 using EnvDTE;
 using GaltaVan.Profiler;
 using GaltaVan.Profiler.VsIntegration;
+using GaltaVan.Profiler.VsIntegration.OutOfProc;
 using GaltaVan.Profiler.VsIntegration.Serialization;
 using Microsoft.VisualStudio.Shell.Interop;
 using Xunit;
@@ -142,6 +144,29 @@ namespace GaltaVan.Tests
             Assert.Equal(IntPtr.Zero, copy.StandardInputHandle);
             Assert.True(copy.SendToOutputWindow);
             Assert.Equal("App!Main", copy.AppPackageLaunchInfo.AppUserModelID);
+        }
+
+        [Theory]
+        [InlineData("/src/App", null, false, "Profiler=On\0\0")]
+        [InlineData(null, "Test", true, "Mode=Test\0Profiler=On\0\0")]
+        public void DebugTargetLeavesOutTheCurrentDirectoryOnlyWithoutAWorkingDirectory(
+            string directory, string mode, bool noCurrentDirectory, string environment)
+        {
+            var settings = new ProjectLaunchSettings
+            {
+                Executable = "/src/App/App.exe",
+                CurrentDirectory = directory,
+                Environment = mode == null ? null : new Dictionary<string, string> { { "Mode", mode } },
+            };
+            var context = new OutOfProcStartProcessContext(Guid.NewGuid(), new Dictionary<string, string> { { "Profiler", "On" } });
+
+            var target = (VsDebugTargetInfo4)typeof(VsProjectStarter)
+                .GetMethod("CreateDebugTarget", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { context, settings });
+            ProjectLaunchSettings.FreeTargetInfo(target);
+
+            Assert.Equal(noCurrentDirectory, (target.LaunchFlags & (uint)_DEBUG_LAUNCH_FLAGS2.DBGLAUNCH_NoCurrentDirectory) != 0);
+            Assert.Equal(environment, target.bstrEnv);
         }
 
         private static Project CreateProject(Properties projectProperties, Properties buildProperties)

@@ -595,7 +595,7 @@ namespace GaltaVan.Profiler.VsIntegration
                 var startInfo = new ProfileProcessStartInfo();
                 string baseUrl = "";
                 int webPort = 0;
-                string browseUrl = GetPropertyValue(props, webProps.BrowseUrl) as string;
+                string browseUrl = GetPropertyValue(props, webProps.BrowseUrl) as string ?? "";
 
                 switch (webSiteType)
                 {
@@ -1252,7 +1252,7 @@ namespace GaltaVan.Profiler.VsIntegration
                                     cfgTypeGuid = typeof(IVsQueryDebuggableProjectCfg2).GUID;
                                     if (ErrorHandler.Succeeded(projectCfg.get_CfgType(ref cfgTypeGuid, out queryDebuggableCfg2Ptr)))
                                     {
-                                        queryDebuggableCfg2 = Marshal.GetObjectForIUnknown(debuggableCfgPtr) as IVsQueryDebuggableProjectCfg2;
+                                        queryDebuggableCfg2 = Marshal.GetObjectForIUnknown(queryDebuggableCfg2Ptr) as IVsQueryDebuggableProjectCfg2;
                                     }
                                 }
 
@@ -2065,7 +2065,10 @@ namespace GaltaVan.Profiler.VsIntegration
                         while (dataSize > 0)
                         {
                             uint nbWritten = 0;
-                            pOptionsStream.Write(this.activeUserOptionsData, (uint)dataSize, out nbWritten);
+                            // Each call writes the bytes that earlier calls left unwritten.
+                            byte[] remainingData = new byte[dataSize];
+                            Array.Copy(this.activeUserOptionsData, this.activeUserOptionsData.Length - dataSize, remainingData, 0, dataSize);
+                            pOptionsStream.Write(remainingData, (uint)dataSize, out nbWritten);
                             if (nbWritten > 0)
                             {
                                 dataSize -= (int)nbWritten;
@@ -3025,7 +3028,7 @@ namespace GaltaVan.Profiler.VsIntegration
                 Marshal.DestroyStructure(infoPtr, typeof(VsDebugTargetInfo2));
                 Marshal.FreeHGlobal(infoPtr);
 
-                if (procInfo == null)
+                if (ret != VSConstants.S_OK)
                 {
                     throw new ProfilerException("Failed to launch debug target.");
                 }
@@ -3228,57 +3231,64 @@ namespace GaltaVan.Profiler.VsIntegration
                     ProcessInfo procInfo = null;
                     int ret = VSConstants.E_FAIL;
 
-                    var origProcIds = new Dictionary<int, bool>();
-                    foreach (EnvDTE.Process debuggedProc in this.dte.Debugger.DebuggedProcesses)
+                    try
                     {
-                        origProcIds[debuggedProc.ProcessID] = true;
-                    }
-
-                    var outTarget = new VsDebugTargetProcessInfo[1];
-                    var inTarget = new[] { info };
-                    debugger.LaunchDebugTargets4(1, inTarget, outTarget);
-                    ret = 0;
-
-
-                    var procs = this.dte.Debugger.DebuggedProcesses;
-                    int? newProcId = null;
-                    foreach (EnvDTE.Process debuggedProc in procs)
-                    {
-                        if (!origProcIds.ContainsKey(debuggedProc.ProcessID))
+                        var origProcIds = new Dictionary<int, bool>();
+                        foreach (EnvDTE.Process debuggedProc in this.dte.Debugger.DebuggedProcesses)
                         {
-                            if (newProcId == null)
+                            origProcIds[debuggedProc.ProcessID] = true;
+                        }
+
+                        var outTarget = new VsDebugTargetProcessInfo[1];
+                        var inTarget = new[] { info };
+                        debugger.LaunchDebugTargets4(1, inTarget, outTarget);
+                        ret = 0;
+
+
+                        var procs = this.dte.Debugger.DebuggedProcesses;
+                        int? newProcId = null;
+                        foreach (EnvDTE.Process debuggedProc in procs)
+                        {
+                            if (!origProcIds.ContainsKey(debuggedProc.ProcessID))
                             {
-                                newProcId = debuggedProc.ProcessID;
-                            }
-                            else
-                            {
-                                throw new ProfilerException("Multiple started processes found.");
+                                if (newProcId == null)
+                                {
+                                    newProcId = debuggedProc.ProcessID;
+                                }
+                                else
+                                {
+                                    throw new ProfilerException("Multiple started processes found.");
+                                }
                             }
                         }
-                    }
 
-                    // When no new debugged process is found, the result carries a null ProcessInfo
-                    // instead of throwing.
-                    if (newProcId != null)
-                    {
-                        procInfo = ProcessInfo.FromProcessId(newProcId.Value);
-                        ret = 0;
-                    }
-                    if (ret != 0)
-                    {
-                        // Get a message why this wasn't successful
-                        IVsUIShell vsUIHierMgr = (IVsUIShell)this.GetService(typeof(IVsUIShell));
-                        vsUIHierMgr.GetErrorInfo(out var errTxt);
-                    }
+                        // When no new debugged process is found, the result carries a null
+                        // ProcessInfo instead of throwing.
+                        if (newProcId != null)
+                        {
+                            procInfo = ProcessInfo.FromProcessId(newProcId.Value);
+                            ret = 0;
+                        }
+                        if (ret != 0)
+                        {
+                            // Get a message why this wasn't successful
+                            IVsUIShell vsUIHierMgr = (IVsUIShell)this.GetService(typeof(IVsUIShell));
+                            vsUIHierMgr.GetErrorInfo(out var errTxt);
+                        }
 
-                    Marshal.DestroyStructure(infoPtr, typeof(VsDebugTargetInfo4));
-                    Marshal.FreeHGlobal(infoPtr);
-                    return new StartedProcessInfo()
+                        return new StartedProcessInfo()
+                        {
+                            LaunchAction = launchAction,
+                            ProcessInfo = procInfo?.GetSerializationData(),
+                            TemporaryFiles = GaltaVan.Collections.ArrayUtilities<string>.Empty,
+                        };
+                    }
+                    finally
                     {
-                        LaunchAction = launchAction,
-                        ProcessInfo = procInfo?.GetSerializationData(),
-                        TemporaryFiles = GaltaVan.Collections.ArrayUtilities<string>.Empty,
-                    };
+                        // Freed on every path, also when the launch throws.
+                        Marshal.DestroyStructure(infoPtr, typeof(VsDebugTargetInfo4));
+                        Marshal.FreeHGlobal(infoPtr);
+                    }
                 }
             }
             catch (Exception ex)

@@ -215,6 +215,7 @@ namespace GaltaVan.Profiler.VsIntegration
                         if( hr == VSConstants.S_OK )
                         {
                             currMoniker = newMoniker;
+                            this.monikerOrCaption = monikerOrCaption;
                             this.fileName = isFile ? monikerOrCaption : "";
                             
                             success = true;
@@ -410,6 +411,9 @@ namespace GaltaVan.Profiler.VsIntegration
 				// Every successful read-locked find must be paired with this unlock or the table
 				// entry stays locked.
 				pRdt.UnlockDocument((uint)_VSRDTFLAGS.RDT_ReadLock, pdwCookie);
+				// The find also AddRef'd the doc data.
+				if (punkDocData != IntPtr.Zero)
+					Marshal.Release(punkDocData);
 			}
         }
 
@@ -540,6 +544,8 @@ namespace GaltaVan.Profiler.VsIntegration
             }
             catch( Exception ex )
             {
+                // Awaiters of GetWindowIdAsync get the failure when no window id was assigned.
+                this.windowIdCompletionSource.TrySetException(ex);
                 this.exceptionHandler.HandleException(ex, UnexpectedExceptionAction.Log);
             }
             finally
@@ -642,7 +648,7 @@ namespace GaltaVan.Profiler.VsIntegration
             }
 
             // A null file name makes Load with a null path return E_INVALIDARG and makes the
-            // SaveAs path throw on EndsWith.
+            // SaveAs path fail.
             this.fileName = null;
 
             this.outOfProcConnector = null;
@@ -764,14 +770,19 @@ namespace GaltaVan.Profiler.VsIntegration
                 case VSSAVEFLAGS.VSSAVE_Save:
                 case VSSAVEFLAGS.VSSAVE_SaveCopyAs:
                     IVsUIShell uiShell = (IVsUIShell)this.GetService(typeof(SVsUIShell));
-                    // Both Save and SaveCopyAs are passed to the shell as a plain Save of the
-                    // current file name.
-                    hr = uiShell.SaveDocDataToFile(VSSAVEFLAGS.VSSAVE_Save, this, this.fileName, out pbstrMkDocumentNew, out pfSaveCanceled);
+                    // Save and SaveCopyAs are passed on to the shell with the current file name.
+                    hr = uiShell.SaveDocDataToFile(dwSave, this, this.fileName, out pbstrMkDocumentNew, out pfSaveCanceled);
                     break;
                 
                 case VSSAVEFLAGS.VSSAVE_SaveAs:
                 case VSSAVEFLAGS.VSSAVE_SilentSave:
                     string fileName = this.fileName;
+                    if (fileName == null)
+                    {
+                        // Cleanup has run after the connection was lost: there is nothing to save.
+                        return VSConstants.E_FAIL;
+                    }
+
                     // Appends the default extension when it is missing, for example "Project1"
                     // becomes "Project1.prfproj"; the comparison ignores case.
                     if(!fileName.EndsWith(this.DefaultExtension, StringComparison.InvariantCultureIgnoreCase))

@@ -392,7 +392,7 @@ namespace GaltaVan.Profiler.VsIntegration
 		/// <summary>
 		/// Returns false immediately if a blocking operation is active, or later if one starts
 		/// before the action begins. Once the action has begun, the call waits for it and returns
-		/// true.
+		/// true, or throws the action's exception.
 		/// </summary>
 		public bool TryInvokeNonBlocking(Action action)
 		{
@@ -408,6 +408,7 @@ namespace GaltaVan.Profiler.VsIntegration
 			bool executing = false;
 			bool cancelRequested = false;
 			bool cancelled = false;
+			Exception actionException = null;
 			Action entryAction = delegate
 			{
 				lock (blockingMonitor)
@@ -422,7 +423,15 @@ namespace GaltaVan.Profiler.VsIntegration
 					}
 					executing = true;
 				}
-				action();
+				try
+				{
+					action();
+				}
+				catch (Exception ex)
+				{
+					// Rethrown below on the waiting caller's thread, as Invoke does.
+					actionException = ex;
+				}
 				lock (blockingMonitor)
 				{
 					executing = false;
@@ -447,7 +456,11 @@ namespace GaltaVan.Profiler.VsIntegration
 					if (executing)
 						Monitor.Wait(blockingMonitor);
 					else if (executed)
+					{
+						if (actionException != null)
+							throw actionException;
 						return true;
+					}
 					else if (cancelled)
 						return false;
 					else if (nBlockingOperations > 0)
@@ -514,8 +527,10 @@ namespace GaltaVan.Profiler.VsIntegration
 				catch (Exception ex)
 				{
 					// The exception is captured rather than thrown so that Invoke can rethrow it
-					// on the waiting caller's thread.
+					// on the waiting caller's thread. An entry nobody waits for reports it.
 					reentrantAction.exception = ex;
+					if (reentrantAction.completedEvent == null)
+						reentrantCallExceptionHandler.HandleException(ex);
 				}
 				finally
 				{

@@ -467,9 +467,9 @@ namespace GaltaVan.Profiler.VsIntegration
             var target = settings.ToTargetInfo();
 
             var envs = new Dictionary<string, string>();
-            // With no explicit environment, NoCurrentDirectory is set; otherwise the target's own
+            // With no explicit working directory, NoCurrentDirectory is set. The target's own
             // variables are copied first.
-            if (settings.Environment == null || settings.Environment.Count == 0)
+            if (String.IsNullOrEmpty(settings.CurrentDirectory))
             {
                 // Sometimes the default VS logic (when NoCurrentDirectory is not set) for deciding
                 // what directory to use (sometimes the project directory is used, sometimes not depending
@@ -479,7 +479,8 @@ namespace GaltaVan.Profiler.VsIntegration
                 // The flag does cause some warnings in app.UWP.debug.js in the VSEmulatorTools\Scripts\Extensions\Microsoft\VSEmulation\UWP directory.
                 target.LaunchFlags |= (uint)_DEBUG_LAUNCH_FLAGS2.DBGLAUNCH_NoCurrentDirectory;
             }
-            else
+
+            if (settings.Environment != null)
             {
                 foreach (string key in settings.Environment.Keys)
                 {

@@ -349,6 +349,8 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 						tcs.SetResult(false);
 					}
 
+					// The session is opened for this one evaluation.
+					inspectionSession.Close();
 					DbgLogger.Info("Done");
 				});
 
@@ -367,7 +369,8 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 			try
 			{
 				int nEvaluations = 0;
-				while (!m_snapshotFinished)
+				int snapshot = m_snapshotCount;
+				while (!m_snapshotFinished && snapshot == m_snapshotCount)
 				{
 					// The sleep grows by 1 ms per completed evaluation and is capped at 1000 ms.
 					// For example, it is 100 ms at first, 600 ms after 500 evaluations, and 1000
@@ -377,7 +380,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 					bool success = await EvaluateExpressionAsync($"System.Threading.Thread.Sleep({sleepTime})", dkmFrame).WithContext();
 					// EndCollectSnapshot may set the flag while an evaluation is running. The
 					// result of that last evaluation is then ignored.
-					if (m_snapshotFinished) break;
+					if (m_snapshotFinished || snapshot != m_snapshotCount) break;
 
 					var end = TickCount.Now;
 					var span = end - start;
@@ -402,13 +405,19 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 		/// Set to false when a snapshot begins and to true when it ends. Only RunEvaluationLoop
 		/// reads it.
 		/// </summary>
-		bool m_snapshotFinished;
+		volatile bool m_snapshotFinished;
+
+		/// <summary>
+		/// Counts begun snapshots, so a loop of an earlier snapshot stops when another begins.
+		/// </summary>
+		int m_snapshotCount;
 
 		public Task BeginCollectSnapshotAsync(int processId, bool inspectionOnly)
 		{
 			// The flag is reset before dispatching, so a loop started by this call does not see
 			// the value left over from a previous snapshot.
 			m_snapshotFinished = false;
+			Interlocked.Increment(ref m_snapshotCount);
 			return InvokeAsync(nameof(BeginCollectSnapshotAsync), async () =>
             {
 				try

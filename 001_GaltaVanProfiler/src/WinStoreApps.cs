@@ -66,8 +66,7 @@ namespace GaltaVan.Profiler
         public void AddApp(string id, string displayName, string description, string exePath, 
             string userModelId, string iconPath, byte [] iconData, bool iconDataExtracted, string backgroundColor)
         {
-            var result = new WinStoreApp(this, id, displayName, description, exePath, userModelId, iconPath, iconData, iconDataExtracted, backgroundColor);
-            this.apps.Add(result);
+            this.apps.Add(new WinStoreApp(this, id, displayName, description, exePath, userModelId, iconPath, iconData, iconDataExtracted, backgroundColor));
         }
 
         [OnDeserializing]
@@ -203,25 +202,25 @@ namespace GaltaVan.Profiler
 
             if (apps != null)
             {
-                int total = 0;
+                int itemCount = 0;
                 foreach (var app in apps)
                 {
                     // Each page holds at most maxItems entries, and a package counts as one entry
                     // the first time it appears. With maxItems 5, three apps from two different
                     // packages fill the page. Apps before firstAppIndex are only counted.
-                    if (total < maxItems && enumeratedCount >= firstAppIndex)
+                    if (itemCount < maxItems && enumeratedCount >= firstAppIndex)
                     {
                         // An app without a package cannot be paged, because its package has to
                         // travel with it.
                         if (app.Package == null)
                             throw new InvalidOperationException("App package must be initialized.");
                         appsList.Add(app);
-                        total++;
+                        itemCount++;
 
                         if (packagesList.Find(p => p.Id == app.PackageId) == null)
                         {
                             packagesList.Add(app.Package);
-                            total++;
+                            itemCount++;
                         }
                     }
                     // Every app is counted, including ones skipped or past the page limit, so

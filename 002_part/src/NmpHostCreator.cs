@@ -45,7 +45,7 @@ internal class NmpHostCreator {
             // target's code, so they are read through CustomAttributeData.
             IList<CustomAttributeData> customAttributes =
                 CustomAttributeData.GetCustomAttributes(
-                    (MemberInfo)Assembly.ReflectionOnlyLoadFrom(args[0]).EntryPoint);
+                    Assembly.ReflectionOnlyLoadFrom(args[0]).EntryPoint);
 
             if (customAttributes != null)
             {

@@ -10,14 +10,14 @@ namespace GaltaVan.Profiler.VsIntegration
 	/// Reports IDE theme colours to the profiler and forwards Visual Studio theme-change
 	/// notifications as a plain EventHandler event.
 	/// </summary>
-	public class VsThemeProvider : VsThemeProviderBase, GaltaVan.Profiler.VsIntegration.IVsThemeProvider
+	public class VsThemeProvider : VsThemeProviderBase, IVsThemeProvider
 #pragma warning restore CA1001 // Types that own disposable fields should be disposable
 {
 		/// <summary>
 		/// Subscribes to the static VSColorTheme event, which keeps this instance reachable for as
 		/// long as that handler stays registered.
 		/// </summary>
-		public VsThemeProvider() : base()
+		public VsThemeProvider()
 		{
 			VSColorTheme.ThemeChanged += this.VSColorTheme_ThemeChanged;
 		}
@@ -32,7 +32,7 @@ namespace GaltaVan.Profiler.VsIntegration
 #region IVsThemeProvider Members
 		public event EventHandler ThemeChanged;
 
-		Microsoft.VisualStudio.Shell.Interop.IVsUIShell GaltaVan.Profiler.VsIntegration.IVsThemeProvider.UiShell
+		Microsoft.VisualStudio.Shell.Interop.IVsUIShell IVsThemeProvider.UiShell
 		{
 			get => this.UiShell;
 
@@ -45,7 +45,7 @@ namespace GaltaVan.Profiler.VsIntegration
 			{
 				// Document colours come from the tool window keys, so they follow the active theme
 				// as a tool window would show it.
-				return VSColorTheme.GetThemedColor(Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowBackgroundColorKey);
+				return VSColorTheme.GetThemedColor(EnvironmentColors.ToolWindowBackgroundColorKey);
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace GaltaVan.Profiler.VsIntegration
 		{
 			get
 			{
-				return VSColorTheme.GetThemedColor(Microsoft.VisualStudio.PlatformUI.EnvironmentColors.ToolWindowTextColorKey);
+				return VSColorTheme.GetThemedColor(EnvironmentColors.ToolWindowTextColorKey);
 			}
 		}
 

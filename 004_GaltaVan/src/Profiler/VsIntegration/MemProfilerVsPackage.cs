@@ -412,10 +412,10 @@ namespace GaltaVan.Profiler.VsIntegration
         {
             if (dte != null)
             {
-                EnvDTE.Solution sol = dte.Solution;
+                Solution sol = dte.Solution;
                 if (sol != null)
                 {
-                    EnvDTE.SolutionBuild build = sol.SolutionBuild;
+                    SolutionBuild build = sol.SolutionBuild;
                     if (build != null)
                     {
                         Object[] startupProjects = build.StartupProjects as Object[];
@@ -1916,7 +1916,7 @@ namespace GaltaVan.Profiler.VsIntegration
                 return null;
             }
 
-            EnvDTE.Solution sol = this.dte.Solution;
+            Solution sol = this.dte.Solution;
 
             if (sol != null)
             {
@@ -2288,11 +2288,11 @@ namespace GaltaVan.Profiler.VsIntegration
             return Task.FromResult(BuildProjectResult.Failed);
         }
 
-        internal static EnvDTE.Configuration GetActiveConfiguration(Project project)
+        internal static Configuration GetActiveConfiguration(Project project)
         {
             // Failures are wrapped in a ProfilerException with a user-facing message; the active
             // configuration itself may still be null.
-            EnvDTE.ConfigurationManager configManager;
+            ConfigurationManager configManager;
             try
             {
                 configManager = project.ConfigurationManager;
@@ -2305,7 +2305,7 @@ namespace GaltaVan.Profiler.VsIntegration
                 throw new ProfilerException("Failed to start profiling. Configuration manager cannot be retrieved.", ex);
             }
 
-            EnvDTE.Configuration activeConfiguration;
+            Configuration activeConfiguration;
             try
             {
                 activeConfiguration = configManager.ActiveConfiguration;
@@ -2723,7 +2723,7 @@ namespace GaltaVan.Profiler.VsIntegration
             }
             else
             {
-                fileTarget.FileName = System.IO.Path.Combine(logPath, "NmpVsLog.txt");
+                fileTarget.FileName = Path.Combine(logPath, "NmpVsLog.txt");
             }
 
             // The log file is replaced on each start and kept open while logging runs.
@@ -2913,7 +2913,7 @@ namespace GaltaVan.Profiler.VsIntegration
             }
         }
 
-        private void DebuggerEvents_OnEnterRunMode(EnvDTE.dbgEventReason Reason)
+        private void DebuggerEvents_OnEnterRunMode(dbgEventReason Reason)
         {
             // OnDebugContinue is sent only when leaving break mode, not when the debugger first
             // enters run mode.
@@ -2940,7 +2940,7 @@ namespace GaltaVan.Profiler.VsIntegration
         /// <param name="ExecutionAction"> 
         /// A value of dbgExecutionAction indicating the type of break mode entered.
         /// </param>
-        private void DebuggerEvents_OnEnterBreakMode(EnvDTE.dbgEventReason Reason, ref EnvDTE.dbgExecutionAction ExecutionAction)
+        private void DebuggerEvents_OnEnterBreakMode(dbgEventReason Reason, ref dbgExecutionAction ExecutionAction)
         {
             inBreakMode = true;
         }
@@ -3059,7 +3059,7 @@ namespace GaltaVan.Profiler.VsIntegration
         }
 
         internal unsafe StartedProcessInfo LaunchDebugger(
-            System.Diagnostics.ProcessStartInfo startInfo,
+            ProcessStartInfo startInfo,
             ProcessType processType,
             string options,
             bool anyCpuAs32Bit)
@@ -3280,7 +3280,7 @@ namespace GaltaVan.Profiler.VsIntegration
                         {
                             LaunchAction = launchAction,
                             ProcessInfo = procInfo?.GetSerializationData(),
-                            TemporaryFiles = GaltaVan.Collections.ArrayUtilities<string>.Empty,
+                            TemporaryFiles = ArrayUtilities<string>.Empty,
                         };
                     }
                     finally
@@ -3361,7 +3361,7 @@ namespace GaltaVan.Profiler.VsIntegration
                     return string.Compare(x, y, StringComparison.OrdinalIgnoreCase);
                 }
 
-                return System.Collections.Comparer.Default.Compare(x, y);
+                return Comparer.Default.Compare(x, y);
             }
         }
 

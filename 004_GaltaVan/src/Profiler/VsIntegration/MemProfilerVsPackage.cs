@@ -291,10 +291,10 @@ namespace GaltaVan.Profiler.VsIntegration
                         dataIntPtr,
                         editorIntPtr,
                         ref docDataType,
-                        (string)null,
+                        null,
                         ref editorType,
                         "New profiler session", //Logical view
-                        (string)"",
+                        "",
                         out vsDocCookie,
                         out newWindowFrame) == VSConstants.S_OK)
                     {

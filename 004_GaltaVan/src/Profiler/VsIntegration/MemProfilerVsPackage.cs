@@ -2047,7 +2047,6 @@ namespace GaltaVan.Profiler.VsIntegration
             {
                 if (this.Edition >= ProfilerEdition.Professional)
                 {
-                    var connectedServices = this.ConnectedServices;
                     // When no data comes back from the project service, the options last read from
                     // the solution or received earlier are written instead.
                     byte[] optsData = this.reentrantSyncContext.CallReentrant( this.ConnectedServices?.ProjectService, s => s.GetUserOptionsData());

@@ -3241,7 +3241,7 @@ namespace GaltaVan.Profiler.VsIntegration
                         var outTarget = new VsDebugTargetProcessInfo[1];
                         var inTarget = new[] { info };
                         debugger.LaunchDebugTargets4(1, inTarget, outTarget);
-                        ret = 0;
+                        ret = VSConstants.S_OK;
 
 
                         var procs = this.dte.Debugger.DebuggedProcesses;
@@ -3266,9 +3266,9 @@ namespace GaltaVan.Profiler.VsIntegration
                         if (newProcId != null)
                         {
                             procInfo = ProcessInfo.FromProcessId(newProcId.Value);
-                            ret = 0;
+                            ret = VSConstants.S_OK;
                         }
-                        if (ret != 0)
+                        if (ret != VSConstants.S_OK)
                         {
                             // Get a message why this wasn't successful
                             IVsUIShell vsUIHierMgr = (IVsUIShell)this.GetService(typeof(IVsUIShell));

@@ -281,21 +281,21 @@ namespace GaltaVan.Profiler.VsIntegration
 
                 try
                 {
-                    Guid docDataType = Guid.Empty;
-                    Guid editorType = SessionEditorFactory.SessionEditorGuid;
-                    int vsDocCookie;
+                    Guid editorType = Guid.Empty;
+                    Guid cmdUIGuid = SessionEditorFactory.SessionEditorGuid;
+                    int defaultPosition;
                     IVsWindowFrame newWindowFrame;
                     if (documentMgr.AddDocument(
                         8u,
                         baseFileName,
                         dataIntPtr,
                         editorIntPtr,
-                        ref docDataType,
-                        null,
                         ref editorType,
+                        null,
+                        ref cmdUIGuid,
                         "New profiler session", //Logical view
                         "",
-                        out vsDocCookie,
+                        out defaultPosition,
                         out newWindowFrame) == VSConstants.S_OK)
                     {
                         // editor doc document was successfully registered.

@@ -342,12 +342,12 @@ namespace GaltaVan.Profiler.VsIntegration
 
             Project selectedProject = null;
             ProjectItem selectedProjItem = null;
-            var projs = dte.SelectedItems;
+            var selectedItems = dte.SelectedItems;
             // Only a single selected item is considered; no selection, or several items, gives
             // null.
-            if (projs != null && projs.Count == 1)
+            if (selectedItems != null && selectedItems.Count == 1)
             {
-                var sel = projs.Item(1);
+                var sel = selectedItems.Item(1);
                 // The selection can be a project item as well, so check that it's a project...
                 if (sel.Project != null)
                 {
@@ -1967,12 +1967,12 @@ namespace GaltaVan.Profiler.VsIntegration
         /// <summary>
         /// Locate Project in projects collection
         /// </summary>
-        /// <param name="Projects"></param>
+        /// <param name="projects"></param>
         /// <param name="projectName"></param>
         /// <returns></returns>
-        private Project LocateProject(Projects Projects, string projectName)
+        private Project LocateProject(Projects projects, string projectName)
         {
-            IEnumerator enumerator = Projects.GetEnumerator();
+            IEnumerator enumerator = projects.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 try
@@ -3018,8 +3018,8 @@ namespace GaltaVan.Profiler.VsIntegration
                 if (ret != VSConstants.S_OK)
                 {
                     // Get a message why this wasn't successful
-                    IVsUIShell vsUIHierMgr = (IVsUIShell)this.GetService(typeof(IVsUIShell));
-                    vsUIHierMgr.GetErrorInfo(out var errTxt);
+                    IVsUIShell uiShell = (IVsUIShell)this.GetService(typeof(IVsUIShell));
+                    uiShell.GetErrorInfo(out var errTxt);
                 }
 
                 // DestroyStructure frees the strings that StructureToPtr allocated for the string
@@ -3163,8 +3163,8 @@ namespace GaltaVan.Profiler.VsIntegration
                 if (ret != VSConstants.S_OK)
                 {
                     // Get a message why this wasn't successful
-                    IVsUIShell vsUIHierMgr = (IVsUIShell)this.GetService(typeof(IVsUIShell));
-                    vsUIHierMgr.GetErrorInfo(out var errTxt);
+                    IVsUIShell uiShell = (IVsUIShell)this.GetService(typeof(IVsUIShell));
+                    uiShell.GetErrorInfo(out var errTxt);
                 }
 
                 Marshal.DestroyStructure(infoPtr, typeof(VsDebugTargetInfo2));
@@ -3271,8 +3271,8 @@ namespace GaltaVan.Profiler.VsIntegration
                         if (ret != VSConstants.S_OK)
                         {
                             // Get a message why this wasn't successful
-                            IVsUIShell vsUIHierMgr = (IVsUIShell)this.GetService(typeof(IVsUIShell));
-                            vsUIHierMgr.GetErrorInfo(out var errTxt);
+                            IVsUIShell uiShell = (IVsUIShell)this.GetService(typeof(IVsUIShell));
+                            uiShell.GetErrorInfo(out var errTxt);
                         }
 
                         return new StartedProcessInfo()

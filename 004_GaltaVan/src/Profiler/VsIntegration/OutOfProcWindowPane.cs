@@ -237,20 +237,20 @@ namespace GaltaVan.Profiler.VsIntegration
                     // hierarchy item and frame owner caption.
                     if (String.IsNullOrEmpty(this.fileName) && !String.IsNullOrEmpty(this.monikerOrCaption))
                     {
-                        object varItemId;
-                        int hr = windowFrame.GetProperty((int)__VSFPROPID.VSFPROPID_Hierarchy, out varItemId);
+                        object varHierarchy;
+                        int hr = windowFrame.GetProperty((int)__VSFPROPID.VSFPROPID_Hierarchy, out varHierarchy);
                         if( hr == VSConstants.S_OK)
                         {
-                            IVsHierarchy frameHier = varItemId as IVsHierarchy;
+                            IVsHierarchy frameHier = varHierarchy as IVsHierarchy;
                             if( frameHier != null )
                             {
-                                object varHierId;
-                                hr = windowFrame.GetProperty((int)__VSFPROPID.VSFPROPID_ItemID, out varHierId);
-                                if( hr == VSConstants.S_OK && varHierId is int )
+                                object varItemId;
+                                hr = windowFrame.GetProperty((int)__VSFPROPID.VSFPROPID_ItemID, out varItemId);
+                                if( hr == VSConstants.S_OK && varItemId is int )
                                 {
                                     // The item id arrives boxed as int; the double cast
                                     // reinterprets its bits as uint without a range check.
-                                    uint itemId = (uint)(int)varHierId;
+                                    uint itemId = (uint)(int)varItemId;
                                     hr = frameHier.SetProperty(itemId, (int)__VSHPROPID.VSHPROPID_Caption, this.monikerOrCaption);
                                 }
                             }

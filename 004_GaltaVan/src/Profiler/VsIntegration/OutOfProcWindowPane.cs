@@ -861,7 +861,7 @@ namespace GaltaVan.Profiler.VsIntegration
             if( pszFilename == emptyFileMoniker ||
                 (pszFilename != null && pszFilename.StartsWith("__NMP__")) )
             {
-                return 0;
+                return VSConstants.S_OK;
             }
 
             // A null path reloads the current file, which requires a file name to be known.
@@ -912,7 +912,7 @@ namespace GaltaVan.Profiler.VsIntegration
                     monikerOrCaption = currMoniker = this.fileName = pszFilename;
                 }
 
-                return 0;
+                return VSConstants.S_OK;
             }
 
             return VSConstants.E_FAIL;

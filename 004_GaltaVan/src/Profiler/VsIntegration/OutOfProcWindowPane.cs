@@ -426,7 +426,7 @@ namespace GaltaVan.Profiler.VsIntegration
         /// Gets the underlying window.
         /// </summary>
         /// <value>Window instance (of type <see cref="System.Windows.Forms.IWin32Window"/>).</value>
-        public override System.Windows.Forms.IWin32Window Window
+        public override IWin32Window Window
         {
             get { return base.Window; }
         }
@@ -480,7 +480,7 @@ namespace GaltaVan.Profiler.VsIntegration
 
         #region Message overrides
 
-        protected override bool PreProcessMessage(ref System.Windows.Forms.Message m)
+        protected override bool PreProcessMessage(ref Message m)
         {
             // The embedded out-of-process window sees keyboard messages first; only unhandled ones
             // reach the base pane.

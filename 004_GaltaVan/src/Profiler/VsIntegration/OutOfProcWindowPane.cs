@@ -507,9 +507,7 @@ namespace GaltaVan.Profiler.VsIntegration
                     if(this.WindowId == OutOfProcWindowId.Empty)
                     {
                         dbgLogger.Info("Create out-of-proc window 'this.DocumentWindowType'.");
-                        OutOfProcWindowId newWindowId = await winService.CreateWindowAsync(this.DocumentWindowType).ConfigureAwait(true);
-
-                        this.WindowId = newWindowId;
+                        this.WindowId = await winService.CreateWindowAsync(this.DocumentWindowType).ConfigureAwait(true);
                         // Awaiters of GetWindowIdAsync are released here; SetResult throws if a
                         // result was already set.
                         this.windowIdCompletionSource.SetResult(this.WindowId);

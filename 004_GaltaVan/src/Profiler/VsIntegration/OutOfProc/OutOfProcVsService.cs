@@ -422,8 +422,6 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             {
 				try
 				{
-					var dteObj = package.DTE;
-				
 					// Extra work happens only when the debugger is paused. In run mode, or when no
 					// debugged process matches processId, the method just returns.
 					if (package.DTE.Debugger.CurrentMode == dbgDebugMode.dbgBreakMode)
@@ -501,7 +499,6 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 			{
 				try
 				{
-					var dteObj = package.DTE;
 					dbgDebugMode mode = package.DTE.Debugger.CurrentMode;
 				}
 				catch

@@ -10,7 +10,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 namespace GaltaVan.Profiler.VsIntegration
 {
 	[Guid(SessionEditorFactoryGuidString)]
-	public class SessionEditorFactory : Microsoft.VisualStudio.Shell.Interop.IVsEditorFactory
+	public class SessionEditorFactory : IVsEditorFactory
 	{
         #region Constants        
         /// <summary>
@@ -49,7 +49,7 @@ namespace GaltaVan.Profiler.VsIntegration
 		public int SetSite(Microsoft.VisualStudio.OLE.Interop.IServiceProvider psp)
 		{
 			this.vsServiceProvider = psp;
-			return Microsoft.VisualStudio.VSConstants.S_OK;
+			return VSConstants.S_OK;
 		}
 
 		public int MapLogicalView(ref Guid rguidLogicalView, out string pbstrPhysicalView)
@@ -57,12 +57,12 @@ namespace GaltaVan.Profiler.VsIntegration
 			// A null physical view means only the primary view is supported, whatever logical view
 			// is requested.
 			pbstrPhysicalView = null;
-			return Microsoft.VisualStudio.VSConstants.S_OK;
+			return VSConstants.S_OK;
 		}
 
 		public int Close()
 		{
-			return Microsoft.VisualStudio.VSConstants.S_OK;
+			return VSConstants.S_OK;
 		}
 
         /// <summary>
@@ -82,8 +82,8 @@ namespace GaltaVan.Profiler.VsIntegration
         /// </remarks>
         public int CreateEditorInstance(uint grfCreateDoc, string pszMkDocument, string pszPhysicalView, IVsHierarchy pvHier, uint itemid, IntPtr punkDocDataExisting, out IntPtr ppunkDocView, out IntPtr ppunkDocData, out string pbstrEditorCaption, out Guid pguidCmdUI, out int pgrfCDW)
         {
-            ppunkDocView = System.IntPtr.Zero;
-            ppunkDocData = System.IntPtr.Zero;
+            ppunkDocView = IntPtr.Zero;
+            ppunkDocData = IntPtr.Zero;
             pguidCmdUI = Guid.Empty;
             pgrfCDW = 0;
             pbstrEditorCaption = null;

@@ -126,7 +126,7 @@ namespace GaltaVan.Profiler.VsIntegration
         #region IOleCommandTarget Members
 
         public int QueryStatus(ref Guid guidCmdGroup, uint cCmds,
-			Microsoft.VisualStudio.OLE.Interop.OLECMD[] prgCmds, IntPtr pCmdText)
+			OLECMD[] prgCmds, IntPtr pCmdText)
         {
 			return VSConstants.S_OK;
 		}

@@ -36,7 +36,7 @@ namespace GaltaVan.Profiler.VsIntegration
         internal OutOfProcSessionInformation? ActiveTestSession { get; set; }
 	}
 
-    [System.ComponentModel.Composition.Export(typeof(Microsoft.VisualStudio.TestWindow.Extensibility.IRunSettingsService))]
+    [Export(typeof(IRunSettingsService))]
     public class RunSettingsService : IRunSettingsService
     {
         private static GaltaVan.Diagnostics.ILogger DbgLogger = LoggerManager.GetLogger(typeof(RunSettingsService));
@@ -46,7 +46,7 @@ namespace GaltaVan.Profiler.VsIntegration
             DbgLogger.Info("Creating RunSettingsService");
         }
 
-        static readonly XmlSerializer ConfigSerializer = new XmlSerializer(typeof(GaltaVan.Profiler.NmpDataCollectorConfiguration), "https://schemas.galtavan.se/profiler");
+        static readonly XmlSerializer ConfigSerializer = new XmlSerializer(typeof(NmpDataCollectorConfiguration), "https://schemas.galtavan.se/profiler");
 
         public string Name => "NMP Run settings";
 
@@ -59,7 +59,7 @@ namespace GaltaVan.Profiler.VsIntegration
             if (activeSession is not null)
             {
                 DbgLogger.Info("AddRunSettings with activeSession");
-                System.Xml.XPath.XPathNavigator navigator = inputRunSettingDocument.CreateNavigator();
+                XPathNavigator navigator = inputRunSettingDocument.CreateNavigator();
                 var collectorsNode = SelectOrCreateNode(navigator, "RunSettings/DataCollectionRunSettings/DataCollectors");
                 if (collectorsNode is not null)
                 {
@@ -79,7 +79,7 @@ namespace GaltaVan.Profiler.VsIntegration
                             var existingConfig = dataCollectorsNode.SelectSingleNode("Configuration");
                             if (existingConfig is not null)
                             {
-                                using var xmlReader = new ProfilerXmlTextReader(existingConfig.OuterXml, System.Xml.XmlNodeType.Element);
+                                using var xmlReader = new ProfilerXmlTextReader(existingConfig.OuterXml, XmlNodeType.Element);
                                 // The deserialized result is discarded, so this only checks that
                                 // any existing Configuration parses. A failure is logged and the
                                 // settings are still extended.
@@ -122,7 +122,7 @@ namespace GaltaVan.Profiler.VsIntegration
 
                     DbgLogger.Info("Adding NMP Data Collector node.");
 
-                    var location = System.IO.Path.GetDirectoryName(GetType().Assembly.Location);
+                    var location = Path.GetDirectoryName(GetType().Assembly.Location);
 
                     var runConfiguration = SelectOrCreateNode(navigator, "RunSettings/RunConfiguration");
                     if (runConfiguration is not null)

@@ -686,7 +686,7 @@ namespace GaltaVan.Profiler.VsIntegration
 			{
 				this.action = action;
 				if (needCompletedEvent)
-					completedEvent = new System.Threading.ManualResetEvent(false);
+					completedEvent = new ManualResetEvent(false);
 			}
 
 			internal ReentrantAction(Func<Task> taskAction)

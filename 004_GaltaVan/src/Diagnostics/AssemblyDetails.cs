@@ -70,9 +70,9 @@ namespace GaltaVan.Diagnostics
 
                 // Offset 0x3C of the DOS header holds e_lfanew, the file offset of the PE
                 // signature.
-                fs.Seek(0x3c, System.IO.SeekOrigin.Begin);
+                fs.Seek(0x3c, SeekOrigin.Begin);
                 uint peHeaderAddress = reader.ReadUInt32();
-                fs.Seek(peHeaderAddress, System.IO.SeekOrigin.Begin);
+                fs.Seek(peHeaderAddress, SeekOrigin.Begin);
 
                 magic = reader.ReadBytes(4);
                 if (magic[0] != 0x50 || magic[1] != 0x45 || magic[2] != 0 || magic[3] != 0) // "PE\0\0"
@@ -246,7 +246,7 @@ namespace GaltaVan.Diagnostics
                     // error.
                     try
                     {
-                        System.Version ver = new System.Version(new string(runtimeVersion, 1, runtimeVersionStringLength));
+                        Version ver = new Version(new string(runtimeVersion, 1, runtimeVersionStringLength));
 
                         if (ver >= new Version(4, 5))
                             asmDetails.FrameworkVersion = FrameworkVersion.Net4_5;

@@ -14,7 +14,7 @@ namespace GaltaVan.Profiler.VsIntegration
     {
         public const string ProjectEditorFactoryGuidString = "3020F44A-8468-4FE3-9645-23CE6D4CB399";
 
-        public static readonly Guid ProkectEditorFactoryGuid = new Guid(ProjectEditorFactoryGuidString);
+        public static readonly Guid ProjectEditorFactoryGuid = new Guid(ProjectEditorFactoryGuidString);
 
         private static readonly GaltaVan.Diagnostics.ILogger dbgLogger = GaltaVan.Diagnostics.LoggerManager.GetLogger( "GaltaVan.Profiler.VsIntegration.ProjectEditorFactory" );
 

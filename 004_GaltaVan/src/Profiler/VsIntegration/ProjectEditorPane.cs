@@ -85,7 +85,7 @@ namespace GaltaVan.Profiler.VsIntegration
         {
             get
             {
-                return ProjectEditorFactory.ProkectEditorFactoryGuid;
+                return ProjectEditorFactory.ProjectEditorFactoryGuid;
             }
         }
 

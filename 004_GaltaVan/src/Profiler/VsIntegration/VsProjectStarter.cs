@@ -154,7 +154,7 @@ namespace GaltaVan.Profiler.VsIntegration
             List<OutOfProcStartProcessContext> startContexts = new List<OutOfProcStartProcessContext>();
             startContexts.Add(projectStartContext);
             List<OutOfProcStartProcessContext> startedContexts = new List<OutOfProcStartProcessContext>();
-            List<(ProjectLaunchSettings Settings, OutOfProcStartProcessContext VsSessionStarted)> debugTargets = new List<(ProjectLaunchSettings, OutOfProcStartProcessContext)>();
+            List<(ProjectLaunchSettings Settings, OutOfProcStartProcessContext StartContext)> debugTargets = new List<(ProjectLaunchSettings, OutOfProcStartProcessContext)>();
 
             // Processes to resume after all project processes has been started.
             var resumeProcesses = new List<ProcessInfo>();
@@ -295,7 +295,7 @@ namespace GaltaVan.Profiler.VsIntegration
                     if (debugTargets.Count > 0)
                     {
                         var launchTargets = new VsDebugTargetProcessInfo[debugTargets.Count];
-                        var targetsArray = debugTargets.Select(t => CreateDebugTarget(t.VsSessionStarted, t.Settings)).ToArray();
+                        var targetsArray = debugTargets.Select(t => CreateDebugTarget(t.StartContext, t.Settings)).ToArray();
                         try
                         {
                             vsDebugger.LaunchDebugTargets4((uint)targetsArray.Length, targetsArray, launchTargets);

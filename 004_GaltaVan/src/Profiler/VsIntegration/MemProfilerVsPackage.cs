@@ -3201,7 +3201,7 @@ namespace GaltaVan.Profiler.VsIntegration
                 fixed (Guid* dbgEnginesPtr = &aDbgEngines[0])
                 {
                     VsDebugTargetInfo4 info = new VsDebugTargetInfo4();
-                    info.dlo = 7;
+                    info.dlo = (uint)_DEBUG_LAUNCH_OPERATION4.DLO_AppPackageDebug;
                     info.bstrExe = app.ExecutablePath;
                     info.bstrArg = "";
                     info.bstrCurDir = Path.GetDirectoryName(app.ExecutablePath);
@@ -3221,7 +3221,7 @@ namespace GaltaVan.Profiler.VsIntegration
                     info.guidLaunchDebugEngine = dbgEngineGuid;
                     info.guidPortSupplier = Guid.Empty;
                     info.guidProcessLanguage = DebugEngineIds.CSharp;
-                    info.LaunchFlags = 0x80;
+                    info.LaunchFlags = (uint)__VSDBGLAUNCHFLAGS2.DBGLAUNCH_MergeEnv;
                     info.pDebugEngines = (IntPtr)dbgEnginesPtr;
                     info.pUnknown = null;
 
